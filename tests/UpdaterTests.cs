@@ -1,7 +1,12 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -12,6 +17,7 @@ namespace Updater.Tests
     {
         private readonly string work = Path.Combine(Path.GetTempPath(), "tupdater_" + Guid.NewGuid().ToString("N"));
         private readonly string oldDirectory = Environment.CurrentDirectory;
+        private Process server;
 
         public UpdaterTests()
         {
@@ -22,6 +28,11 @@ namespace Updater.Tests
         public void Dispose()
         {
             Environment.CurrentDirectory = oldDirectory;
+            if (server != null)
+            {
+                server.Kill();
+                server.WaitForExit();
+            }
             Directory.Delete(work, true);
         }
 
@@ -41,6 +52,71 @@ namespace Updater.Tests
             return (bool)typeof(TeachersUpdater).GetMethod("GetEncryptedPath", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
         }
 
+        private string ReadLogs()
+        {
+            return string.Concat(Directory.GetFiles(work, "UpdaterLog_*.txt").Select(File.ReadAllText));
+        }
+
+        private string NewFolder(string name)
+        {
+            return Directory.CreateDirectory(Path.Combine(work, name)).FullName;
+        }
+
+        // Starts the FTP stand-in over a folder on a free loopback port and returns its address
+        private string StartServer(string folder)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "ftpserver.py");
+            server = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"\"{script}\" \"{folder}\" {port} teach secret") { UseShellExecute = false });
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", port).Close();
+                    break;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            return "ftp://127.0.0.1:" + port + "/";
+        }
+
+        // Runs the form as the program does, clicks its button for the install folder and answers every message box
+        private static TeachersUpdater RunUpdate(string installFolder)
+        {
+            var form = new TeachersUpdater();
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            DateTime end = DateTime.Now.AddMinutes(1);
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form open in Application.OpenForms.Cast<Form>().ToArray())
+                {
+                    if (open != form)
+                    {
+                        open.DialogResult = DialogResult.OK;
+                    }
+                }
+                if (DateTime.Now > end)
+                {
+                    form.Close();
+                }
+            };
+            form.Shown += (s, e) =>
+            {
+                timer.Start();
+                ((TextBox)Field(form, "txtDest")).Text = installFolder;
+                ((Button)Field(form, "button1")).PerformClick();
+            };
+            Application.Run(form);
+            timer.Stop();
+            return form;
+        }
+
         [Fact]
         public void SettingsFileSetsServerUserPasswordAndProcess()
         {
@@ -56,6 +132,65 @@ namespace Updater.Tests
                 File.WriteAllText("Tupdateinfo.urz", "not base64 !");
                 Assert.False(ReadSettings(form));
             }
+        }
+
+        [Fact]
+        public void ButtonEndsProgramDeletesOldUpdatersAndDownloadsAllFiles()
+        {
+            string updates = NewFolder("updates");
+            var big = new byte[40000];
+            new Random(1).NextBytes(big);
+            File.WriteAllBytes(Path.Combine(updates, "big.bin"), big);
+            File.WriteAllText(Path.Combine(updates, "a.txt"), "small");
+            Directory.CreateDirectory(Path.Combine(updates, "sub"));
+            File.WriteAllText(Path.Combine(updates, "sub", "c.txt"), "inner");
+            // MONO_IOMAP would turn the backslash of this name into a separator, so cp makes the file (its argument string halves backslashes)
+            Process.Start(new ProcessStartInfo("cp", "a.txt ..\\\\evil.txt") { WorkingDirectory = updates, UseShellExecute = false }).WaitForExit();
+            WriteSettings("TeacherApp", StartServer(updates), "secret");
+
+            string install = NewFolder("install");
+            foreach (string name in new[] { "TUpdater.exe", "TUpdater_1.exe", "TUpdater_1.exe.config" })
+            {
+                File.WriteAllText(Path.Combine(install, name), name);
+            }
+            string program = Path.Combine(work, "TeacherApp");
+            File.Copy("/bin/sleep", program);
+            Process running = Process.Start(program, "60");
+
+            TeachersUpdater form = RunUpdate(install);
+
+            Assert.Equal(big, File.ReadAllBytes(Path.Combine(install, "big.bin")));
+            Assert.Equal("small", File.ReadAllText(Path.Combine(install, "a.txt")));
+            Assert.Equal("inner", File.ReadAllText(Path.Combine(install, "sub", "c.txt")));
+            Assert.True(File.Exists(Path.Combine(install, "TUpdater.exe")));
+            Assert.False(File.Exists(Path.Combine(install, "TUpdater_1.exe")));
+            Assert.False(File.Exists(Path.Combine(install, "TUpdater_1.exe.config")));
+            Assert.True(running.WaitForExit(5000));
+            Assert.False(File.Exists(Path.Combine(work, "evil.txt")));
+            Assert.Contains("InvalidPath", ReadLogs());
+            var progress = (ProgressBar)Field(form, "progressBar2");
+            Assert.Equal(progress.Maximum, progress.Value);
+        }
+
+        [Fact]
+        public void WrongPasswordListsNothingAndNonFtpAddressDownloadsNothing()
+        {
+            string updates = NewFolder("updates");
+            File.WriteAllText(Path.Combine(updates, "a.txt"), "small");
+            string address = StartServer(updates);
+
+            WriteSettings("NoSuchProgram", address, "wrong");
+            using (var form = new TeachersUpdater())
+            {
+                ReadSettings(form);
+                Assert.Null(form.GetFileList(address));
+            }
+            Assert.Contains("GetFileListEX", ReadLogs());
+
+            WriteSettings("NoSuchProgram", address.Replace("ftp://", "FTP://"), "secret");
+            string install = NewFolder("install");
+            RunUpdate(install);
+            Assert.Empty(Directory.GetFileSystemEntries(install));
         }
     }
 }
