@@ -17,7 +17,7 @@ namespace Updater
     public class TeachersUpdater : Form
     {
         private string tFTPPassword;
-        private string tFTPServer;
+        private string tFTPServer = "";
         private string tFTPUsername;
         private string tSource;
         private ProgressBar progressBar2;
@@ -29,6 +29,7 @@ namespace Updater
         private string keyWordUpdater = "";
         private string tsource = "";
         private bool isFTPserver = true;
+        private bool downloadFailed = false;
         private IContainer components = null;
 
         public TeachersUpdater()
@@ -62,7 +63,13 @@ namespace Updater
                     result.Append("\n");
                     line = reader.ReadLine();
                 }
+                reader.Close();
+                response.Close();
 
+                if (result.Length == 0)
+                {
+                    return new string[0];
+                }
                 result.Remove(result.ToString().LastIndexOf('\n'), 1);
                 return result.ToString().Split('\n');
             }
@@ -113,6 +120,7 @@ namespace Updater
         // متد دانلود فایل ها در مسیرها و زیر مسیرها
         private async Task Download(string uri, string dest, string file, ProgressBar prgsbar)
         {
+            FtpWebResponse response = null;
             try
             {
                 if (!IsInsideFolder(dest, dest + file))
@@ -142,7 +150,7 @@ namespace Updater
                         requestsiz.Proxy = null;
                         requestsiz.UsePassive = false;
 
-                        FtpWebResponse response = (FtpWebResponse)request.GetResponse();
+                        response = (FtpWebResponse)request.GetResponse();
                         FtpWebResponse responseSize = (FtpWebResponse)requestsiz.GetResponse();
 
                         Stream responseStream = response.GetResponseStream();
@@ -163,9 +171,10 @@ namespace Updater
                                     File.AppendAllText("UpdaterLog_" + DateTime.Now.Day.ToString() + (DateTime.Now.Hour).ToString() + ".txt", "dlf: " + uri + file + " -- " + ex.Message + Environment.NewLine);
                                 }
 
+                                FileStream outputStream = null;
                                 try
                                 {
-                                    var outputStream = new FileStream(dest + file, FileMode.Create);
+                                    outputStream = new FileStream(dest + file, FileMode.Create);
                                     int d0 = 2048;
                                     var buffer = new byte[d0];
                                     int read = responseStream.Read(buffer, 0, d0);
@@ -190,6 +199,11 @@ namespace Updater
                                 catch (Exception ex)
                                 {
                                     File.AppendAllText("UpdaterLog_" + DateTime.Now.Day.ToString() + (DateTime.Now.Hour).ToString() + ".txt", "DlFilesEX: " + ex.Message + Environment.NewLine);
+                                    downloadFailed = true;
+                                    if (outputStream != null)
+                                    {
+                                        outputStream.Close();
+                                    }
                                 }
                                 responseSize.Close();
                                 response.Close();
@@ -197,6 +211,7 @@ namespace Updater
                             catch (Exception ex)
                             {
                                 File.AppendAllText("UpdaterLog_" + DateTime.Now.Day.ToString() + (DateTime.Now.Hour).ToString() + ".txt", "LastEx: " + ex.Message + Environment.NewLine);
+                                downloadFailed = true;
                             }
                         });
                     }
@@ -214,10 +229,16 @@ namespace Updater
             catch (WebException wex)
             {
                 File.AppendAllText("UpdaterLog_" + DateTime.Now.Day.ToString() + (DateTime.Now.Hour).ToString() + ".txt", "wEx: " + wex.Message + Environment.NewLine);
+                downloadFailed = true;
+                if (response != null)
+                {
+                    response.Close();
+                }
             }
             catch (Exception ex)
             {
                 File.AppendAllText("UpdaterLog_" + DateTime.Now.Day.ToString() + (DateTime.Now.Hour).ToString() + ".txt", "LastEx: " + ex.Message + Environment.NewLine);
+                downloadFailed = true;
             }
         }
 
@@ -276,6 +297,7 @@ namespace Updater
             if (!Directory.Exists(txtsource))
             {
                 MessageBox.Show("مسیر نصب برنامه نادرست می باشد");
+                return;
             }
 
             // ------------ بستن پروسه آپدیت قبل آغاز عملیات -----------------
@@ -296,6 +318,7 @@ namespace Updater
             {
                 delupds();
                 txtftpsource = tFTPServer;
+                downloadFailed = false;
                 if (tFTPServer.StartsWith("ftp"))
                 {
                     try
@@ -315,12 +338,20 @@ namespace Updater
                     catch (Exception ex)
                     {
                         MessageBox.Show(ex.Message);
+                        return;
                     }
                 }
                 else
                 {
                     MessageBox.Show("فرمت آدرس FTP صحیح نمی باشد", "", MessageBoxButtons.OK, MessageBoxIcon.Error,
             MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading);
+                    return;
+                }
+
+                if (downloadFailed)
+                {
+                    MessageBox.Show(" بروز رسانی برخی از فایل ها انجام نشد. لطفاً دوباره تلاش نمایید ");
+                    return;
                 }
 
                 MessageBox.Show(" عملیات بروز رسانی با موفقیت انجام گردید. لطفاٌ نرم افزار را مجدد اجرا نمایید ");

@@ -86,35 +86,59 @@ namespace Updater.Tests
             return "ftp://127.0.0.1:" + port + "/";
         }
 
-        // Runs the form as the program does, clicks its button for the install folder and answers every message box
-        private static TeachersUpdater RunUpdate(string installFolder)
+        // Starts a program named as in the settings, that runs for a minute
+        private Process StartProgram()
         {
-            var form = new TeachersUpdater();
+            string program = Path.Combine(work, "TeacherApp");
+            File.Copy("/bin/sleep", program, true);
+            return Process.Start(program, "60");
+        }
+
+        // Runs the form as the program does, clicks its button for the install folder and answers every message box;
+        // true when the updater exits by itself, false when it is still open a second after its last message;
+        // fails when it does neither within a minute
+        private static bool RunUpdate(TeachersUpdater form, string installFolder)
+        {
             var timer = new System.Windows.Forms.Timer { Interval = 200 };
             DateTime end = DateTime.Now.AddMinutes(1);
+            int quietTicks = 0;
+            bool answered = false;
+            bool exited = true;
+            bool timedOut = false;
             timer.Tick += (s, e) =>
             {
+                quietTicks++;
                 foreach (Form open in Application.OpenForms.Cast<Form>().ToArray())
                 {
                     if (open != form)
                     {
                         open.DialogResult = DialogResult.OK;
+                        answered = true;
+                        quietTicks = 0;
                     }
                 }
                 if (DateTime.Now > end)
                 {
+                    timedOut = true;
+                    form.Close();
+                }
+                else if (answered && quietTicks > 5)
+                {
+                    exited = false;
                     form.Close();
                 }
             };
             form.Shown += (s, e) =>
             {
-                timer.Start();
+                answered = false;
                 ((TextBox)Field(form, "txtDest")).Text = installFolder;
                 ((Button)Field(form, "button1")).PerformClick();
             };
+            timer.Start();
             Application.Run(form);
             timer.Stop();
-            return form;
+            Assert.False(timedOut, "the updater neither exited nor showed a message");
+            return exited;
         }
 
         [Fact]
@@ -153,11 +177,10 @@ namespace Updater.Tests
             {
                 File.WriteAllText(Path.Combine(install, name), name);
             }
-            string program = Path.Combine(work, "TeacherApp");
-            File.Copy("/bin/sleep", program);
-            Process running = Process.Start(program, "60");
+            Process running = StartProgram();
 
-            TeachersUpdater form = RunUpdate(install);
+            var form = new TeachersUpdater();
+            Assert.True(RunUpdate(form, install));
 
             Assert.Equal(big, File.ReadAllBytes(Path.Combine(install, "big.bin")));
             Assert.Equal("small", File.ReadAllText(Path.Combine(install, "a.txt")));
@@ -173,12 +196,14 @@ namespace Updater.Tests
         }
 
         [Fact]
-        public void WrongPasswordListsNothingAndNonFtpAddressDownloadsNothing()
+        public void FailedUpdatesAreReportedAndNotShownAsSuccess()
         {
             string updates = NewFolder("updates");
             File.WriteAllText(Path.Combine(updates, "a.txt"), "small");
             string address = StartServer(updates);
+            string install = NewFolder("install");
 
+            // the listing fails on a wrong password
             WriteSettings("NoSuchProgram", address, "wrong");
             using (var form = new TeachersUpdater())
             {
@@ -186,11 +211,23 @@ namespace Updater.Tests
                 Assert.Null(form.GetFileList(address));
             }
             Assert.Contains("GetFileListEX", ReadLogs());
+            Assert.False(RunUpdate(new TeachersUpdater(), install));
 
+            // an address not starting with ftp, and no settings file at all
             WriteSettings("NoSuchProgram", address.Replace("ftp://", "FTP://"), "secret");
-            string install = NewFolder("install");
-            RunUpdate(install);
+            Assert.False(RunUpdate(new TeachersUpdater(), install));
+            File.Delete("Tupdateinfo.urz");
+            Assert.False(RunUpdate(new TeachersUpdater(), install));
             Assert.Empty(Directory.GetFileSystemEntries(install));
+
+            // a file that can't be written, and an install folder that doesn't exist, where the program is left running
+            WriteSettings("TeacherApp", address, "secret");
+            Directory.CreateDirectory(Path.Combine(install, "a.txt"));
+            Assert.False(RunUpdate(new TeachersUpdater(), install));
+            Process running = StartProgram();
+            Assert.False(RunUpdate(new TeachersUpdater(), Path.Combine(work, "missing")));
+            Assert.False(running.HasExited);
+            running.Kill();
         }
     }
 }
