@@ -359,7 +359,7 @@ namespace Updater
             }
         }
 
-        // گرفتن خصوصیات آدرس ها ون پسورد ها و کاربر ها از فایلها
+        // گرفتن خصوصیات آدرس ها و پسورد ها و کاربر ها از فایلها
         private bool GetEncryptedPath()
         {
             bool r = false;
@@ -374,29 +374,17 @@ namespace Updater
                 String allLines = sb.ToString();
 
 
-                string aff = "";
-                string bff = "";
-                string cff = "";
-                string df = "";
-                string ef = "";
-                string ff = "";
-                string[] stringSeparators = new string[] { Environment.NewLine.ToString() };
+                string[] stringSeparators = new string[] { Environment.NewLine };
                 string[] lines = allLines.Split(stringSeparators, StringSplitOptions.None);
 
-                aff = lines[0];
-                bff = lines[1];
-                keyWordUpdater = bff;
-                cff = lines[2];
-                df = lines[3];
-                ef = lines[4];
-                ff = lines[5];
+                keyWordUpdater = lines[1];
                 isFTPserver = true;
                 try
                 {
-                    tFTPPassword = ff;
-                    tFTPServer = df;
-                    tFTPUsername = ef;
-                    tSource = aff;
+                    tFTPPassword = lines[5];
+                    tFTPServer = lines[3];
+                    tFTPUsername = lines[4];
+                    tSource = lines[0];
                     r = true;
                 }
                 catch { }
