@@ -73,9 +73,9 @@ namespace Updater
                 result.Remove(result.ToString().LastIndexOf('\n'), 1);
                 return result.ToString().Split('\n');
             }
-            catch (Exception exxft)
+            catch (Exception ex)
             {
-                File.AppendAllText("UpdaterLog_" + DateTime.Now.Day.ToString() + (DateTime.Now.Hour).ToString() + ".txt", " GetFileListEX: " + exxft.Message + Environment.NewLine);
+                File.AppendAllText("UpdaterLog_" + DateTime.Now.Day.ToString() + (DateTime.Now.Hour).ToString() + ".txt", " GetFileListEX: " + ex.Message + Environment.NewLine);
                 if (reader != null)
                 {
                     reader.Close();
@@ -175,25 +175,24 @@ namespace Updater
                                 try
                                 {
                                     outputStream = new FileStream(dest + file, FileMode.Create);
-                                    int d0 = 2048;
-                                    var buffer = new byte[d0];
-                                    int read = responseStream.Read(buffer, 0, d0);
+                                    int bufferSize = 2048;
+                                    var buffer = new byte[bufferSize];
+                                    int read = responseStream.Read(buffer, 0, bufferSize);
 
-                                    int d1 = 700;
-                                    int d2 = d0 - d1;
+                                    int bytesPerStep = bufferSize - 700;
 
                                     SetControlPropertyValue(prgsbar, "Minimum", 0);
-                                    SetControlPropertyValue(prgsbar, "Maximum", int.Parse((responseSize.ContentLength / d2 + 1).ToString()));
+                                    SetControlPropertyValue(prgsbar, "Maximum", (int)(responseSize.ContentLength / bytesPerStep + 1));
                                     SetControlPropertyValue(prgsbar, "value", 0);
                                     while (read > 0)
                                     {
                                         outputStream.Write(buffer, 0, read);
 
-                                        read = responseStream.Read(buffer, 0, d0);
+                                        read = responseStream.Read(buffer, 0, bufferSize);
                                         SetControlPropertyValue(prgsbar, "value", Math.Min(prgsbar.Value + 1, prgsbar.Maximum)); //شمارش افزایشی مقدار پیشرفت دانلود
                                     }
 
-                                    SetControlPropertyValue(prgsbar, "value", int.Parse((responseSize.ContentLength / d2 + 1).ToString()));
+                                    SetControlPropertyValue(prgsbar, "value", (int)(responseSize.ContentLength / bytesPerStep + 1));
                                     outputStream.Close();
                                 }
                                 catch (Exception ex)
