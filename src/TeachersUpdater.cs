@@ -248,10 +248,10 @@ namespace Updater
 
             string txtupdater = System.Diagnostics.Process.GetCurrentProcess().MainModule.ModuleName.Split('.')[0];
             string updaterfilename = "TUpdater";
-            DirectoryInfo di0 = new DirectoryInfo(destDirectory);
+            DirectoryInfo directory = new DirectoryInfo(destDirectory);
 
-            FileInfo[] files = di0.GetFiles(updaterfilename + "*.exe");
-            FileInfo[] files2 = di0.GetFiles(updaterfilename + "*.exe.config");
+            FileInfo[] files = directory.GetFiles(updaterfilename + "*.exe");
+            FileInfo[] configFiles = directory.GetFiles(updaterfilename + "*.exe.config");
 
             foreach (FileInfo fi in files)
             {
@@ -268,7 +268,7 @@ namespace Updater
                     catch { }
             }
 
-            foreach (FileInfo fi in files2)
+            foreach (FileInfo fi in configFiles)
             {
                 string path = fi.FullName;
                 if (path.EndsWith(updaterfilename + ".exe.config") || path.EndsWith(txtupdater + ".exe.config"))
@@ -287,11 +287,9 @@ namespace Updater
         // متد رویداد کلیک بر روی دکمه عملیات بروزرسانی
         private async void button1_Click(object sender, EventArgs e)
         {
-            string txtKeyWord = keyWordUpdater + ".exe";
             string txtsource = txtDest.Text;
             string txtftpsource = "";
             string txtdestination = txtDest.Text + "\\";
-            string txtpath = Path.Combine(txtsource, txtKeyWord);
 
             if (!Directory.Exists(txtsource))
             {
